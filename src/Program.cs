@@ -74,9 +74,10 @@ namespace SupportExamProctor
         {
             while (listener != null && listener.IsListening && isRunning)
             {
+                HttpListenerContext context = null;
                 try
                 {
-                    var context = await listener.GetContextAsync();
+                    context = await listener.GetContextAsync();
 
                     // CORS Headers for local browser-to-localhost communication
                     context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -107,9 +108,22 @@ namespace SupportExamProctor
                         context.Response.Close();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Connection closed
+                    // Answer 500, or drop the connection if the answer has already begun
+                    Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] Request failed: {ex.Message}");
+                    if (context != null)
+                    {
+                        try
+                        {
+                            context.Response.StatusCode = 500;
+                            context.Response.Close();
+                        }
+                        catch
+                        {
+                            context.Response.Abort();
+                        }
+                    }
                 }
             }
         }
@@ -133,6 +147,10 @@ namespace SupportExamProctor
             catch (Exception)
             {
                 Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] Client disconnected.");
+            }
+            finally
+            {
+                socket.Dispose();
             }
         }
 

@@ -32,6 +32,20 @@ namespace SupportExamProctor.Tests
         }
 
         [Fact]
+        public void FailsRequestAtOnceWhenCheckFails()
+        {
+            var log = new StringBuilder();
+            Agent("", log); // no X display, so the check throws
+            Until(() => Printed(log, "listening on ws://localhost:18890/"));
+            var request = WebRequest.CreateHttp(Url);
+            request.Timeout = 10000;
+            var error = Assert.Throws<WebException>(() => request.GetResponse());
+            Assert.Equal(WebExceptionStatus.ProtocolError, error.Status);
+            Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)error.Response).StatusCode);
+            Until(() => Printed(log, "Request failed"));
+        }
+
+        [Fact]
         public void AnswersCorsPreflight()
         {
             Agent(Display(OneScreen), new StringBuilder());
@@ -101,7 +115,8 @@ namespace SupportExamProctor.Tests
             var create = typeof(WebSocket).GetMethod("CreateFromStream", new[] { typeof(Stream), typeof(bool), typeof(string), typeof(TimeSpan) });
             var handle = Type.GetType("SupportExamProctor.Program, SupportExamProctor").GetMethod("HandleWebSocketAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             var socket = (WebSocket)create.Invoke(null, new object[] { client.GetStream(), false, null, TimeSpan.FromSeconds(30) });
-            var task = (Task)handle.Invoke(null, new[] { create.Invoke(null, new object[] { server.GetStream(), true, null, TimeSpan.FromSeconds(30) }) });
+            var serverSocket = (WebSocket)create.Invoke(null, new object[] { server.GetStream(), true, null, TimeSpan.FromSeconds(30) });
+            var task = (Task)handle.Invoke(null, new object[] { serverSocket });
 
             var buffer = new byte[4096];
             var clock = Stopwatch.StartNew();
@@ -113,6 +128,7 @@ namespace SupportExamProctor.Tests
             Assert.InRange(clock.ElapsedMilliseconds, 1200, 3000);
             client.Close();
             Assert.Same(task, await Task.WhenAny(task, Task.Delay(15000)));
+            Assert.Equal(WebSocketState.Closed, serverSocket.State);
         }
 
         public void Dispose()
